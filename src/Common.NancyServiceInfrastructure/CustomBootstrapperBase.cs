@@ -83,17 +83,17 @@ namespace Common.NancyServiceInfrastructure
                 ErrorResponseLogEntry log = this.BuildLogResponseBasedOnExceptionType(context, parameters: message, ex: null);
                 string indexName = $"error-{ServiceName}";
                 var client = new ElasticClient(new ConnectionSettings(ElasticSearchUri));
-                IExistsResponse indexExists = null;
+                ExistsResponse indexExists = null;
                 try
                 {
-                    indexExists = client.IndexExists(new IndexExistsRequest(indexName));
+                    indexExists = client.Indices.Exists(new IndexExistsRequest(indexName));
                 }
                 catch
                 {
                 }
                 if (indexExists == null || !indexExists.Exists)
                 {
-                    client.CreateIndex(indexName, (index) =>
+                    client.Indices.Create(indexName, (index) =>
                         index.Mappings(ms => ms.Map<ErrorResponseLogEntry>(x => x.AutoMap())));
                 }
                 var response = client.Index(log, idx =>
@@ -135,17 +135,17 @@ namespace Common.NancyServiceInfrastructure
             };
             string indexName = ServiceName;
             var client = new ElasticClient(new ConnectionSettings(ElasticSearchUri));
-            IExistsResponse indexExists = null;
+            ExistsResponse indexExists = null;
             try
             {
-                indexExists = client.IndexExists(new IndexExistsRequest(indexName));
+                indexExists = client.Indices.Exists(new IndexExistsRequest(indexName));
             }
             catch
             {
             }
             if (indexExists == null || !indexExists.Exists)
             {
-                client.CreateIndex(indexName, (index) =>
+                client.Indices.Create(indexName, (index) =>
                     index.Mappings(ms => ms.Map<ServiceRequestLogEntry>(x => x.AutoMap())));
             }
             var response = client.Index(log, idx =>
@@ -162,10 +162,10 @@ namespace Common.NancyServiceInfrastructure
             ErrorResponseLogEntry log = this.BuildLogResponseBasedOnExceptionType(context, ex, message);
             string indexName = $"error-{ServiceName}";
             var client = new ElasticClient(new ConnectionSettings(ElasticSearchUri));
-            IExistsResponse indexExists=null;
+            ExistsResponse indexExists=null;
             try
             {
-                indexExists = client.IndexExists(new IndexExistsRequest(indexName));
+                indexExists = client.Indices.Exists(new IndexExistsRequest(indexName));
 
             }
             catch
@@ -173,7 +173,7 @@ namespace Common.NancyServiceInfrastructure
             }
             if (indexExists==null || !indexExists.Exists)
             {
-                client.CreateIndex(indexName, (index) =>
+                client.Indices.Create(indexName, (index) =>
                     index.Mappings(ms => ms.Map<ErrorResponseLogEntry>(x => x.AutoMap())));
             }
 
@@ -201,6 +201,7 @@ namespace Common.NancyServiceInfrastructure
                     Method = context?.Request?.Method,
                     Parameters = parameterSadValue2.ToString(),
                     UserHostAddress = context?.Request?.UserHostAddress,
+                    Timestamp = System.DateTime.Now,
                     StackTrace = ex.StackTrace,
                     Tags = new[] {
                         $"Machine: {serviceException.ServiceErrorReponse?.MachineName}"

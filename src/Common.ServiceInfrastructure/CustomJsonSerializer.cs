@@ -1,0 +1,8 @@
+using Newtonsoft.Json;
+
+namespace Common.ServiceInfrastructure
+{
+    public class CustomJsonSerializer : JsonSerializer
+    {
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace Common.Support.ErrorHandling
+{
+    public class ServiceErrorResponse
+    {
+        public string FriendlyMessage { get; set; }
+        public string DebugMessage { get; set; }
+        public string Request { get; set; }
+        public string RequestParameterName { get; set; } = "No Content";
+        public string RequestParameterValue { get; set; }
+        public string Trace { get; set; }
+        public string MachineName { get; set; }
+        public DateTime Timestamp { get; set; }
+        public string Source { get; set; }
+    }
+}
