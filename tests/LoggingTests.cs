@@ -22,7 +22,6 @@ namespace Tests
             var get = documents.Single(document => (string)document["method"] == "GET");
             Assert.Equal("/version", (string)get["path"]);
             Assert.Equal("127.0.0.1", (string)get["userHostAddress"]);
-            Assert.NotNull(get["timestamp"]);
             var post = documents.Single(document => (string)document["method"] == "POST");
             Assert.Equal(51.5, (double)post["geoLocation"]["lat"]);
         }

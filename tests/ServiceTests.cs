@@ -75,6 +75,14 @@ namespace Tests
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
             Assert.Equal(message, error.FriendlyMessage);
             Assert.Equal($"{service.Name}, 1.2.3", error.Source);
+            Assert.Null(error.Trace);
+        }
+
+        [Fact]
+        public async Task BadRequestsKeepTheirStatus()
+        {
+            using var service = new TestService();
+            Assert.Equal(HttpStatusCode.BadRequest, (await service.Client.GetAsync("badrequest")).StatusCode);
         }
 
         [Fact]
@@ -94,7 +102,6 @@ namespace Tests
             JsonConvert.DeserializeObject<ServiceErrorResponse>(await response.Content.ReadAsStringAsync());
     }
 
-    // The library hosted as a service hosts it, on a loopback port, logging to the Elasticsearch stand-in.
     public sealed class TestService : IDisposable
     {
         private static readonly string ElasticsearchUrl = $"http://127.0.0.1:{FreePort()}/";
@@ -135,6 +142,14 @@ namespace Tests
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+    }
+
+    public class BadRequestModule : Nancy.NancyModule
+    {
+        public BadRequestModule() : base("/badrequest")
+        {
+            Get("/", _ => Nancy.HttpStatusCode.BadRequest);
         }
     }
 

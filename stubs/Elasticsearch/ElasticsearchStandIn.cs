@@ -9,13 +9,14 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Documents = System.Collections.Concurrent.ConcurrentDictionary<string, string>;
 
 namespace Elasticsearch
 {
     public static class ElasticsearchStandIn
     {
-        public static ConcurrentDictionary<string, ConcurrentDictionary<string, string>> Indices { get; } =
-            new ConcurrentDictionary<string, ConcurrentDictionary<string, string>>();
+        public static ConcurrentDictionary<string, Documents> Indices { get; } =
+            new ConcurrentDictionary<string, Documents>();
 
         public static void Main(string[] args)
         {
@@ -39,7 +40,7 @@ namespace Elasticsearch
             application.MapMethods("/{index}", new[] { "HEAD" }, (string index) => Indices.ContainsKey(index) ? Results.Ok() : Results.NotFound());
             application.MapPut("/{index}", (string index) =>
             {
-                Indices.TryAdd(index, new ConcurrentDictionary<string, string>());
+                Indices.TryAdd(index, new Documents());
                 return Results.Json(new { acknowledged = true, index });
             });
             application.MapPost("/{index}/_doc", (string index, HttpRequest request) => Store(index, Guid.NewGuid().ToString("N"), request));
@@ -51,7 +52,7 @@ namespace Elasticsearch
         private static async Task<IResult> Store(string index, string id, HttpRequest request)
         {
             var document = await new StreamReader(request.Body).ReadToEndAsync();
-            Indices.GetOrAdd(index, _ => new ConcurrentDictionary<string, string>())[id] = document;
+            Indices.GetOrAdd(index, _ => new Documents())[id] = document;
             Console.WriteLine($"{index}/{id}: {document}");
             return Results.Json(new { _index = index, _id = id, result = "created" }, statusCode: 201);
         }

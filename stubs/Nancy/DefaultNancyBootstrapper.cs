@@ -3,7 +3,6 @@ using Nancy.Bootstrapper;
 using Nancy.Configuration;
 using Nancy.ErrorHandling;
 using Nancy.TinyIoc;
-using Nancy.ViewEngines;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,7 +23,6 @@ namespace Nancy
 
         protected virtual void ConfigureApplicationContainer(TinyIoCContainer container)
         {
-            container.Register<IViewFactory, DefaultViewFactory>();
         }
 
         protected virtual void ApplicationStartup(TinyIoCContainer container, IPipelines pipelines)

@@ -42,11 +42,9 @@ namespace Nancy.Hosting.Self
             _application.StartAsync().GetAwaiter().GetResult();
         }
 
-        public void Stop() => _application?.StopAsync().GetAwaiter().GetResult();
-
         public void Dispose()
         {
-            Stop();
+            _application?.StopAsync().GetAwaiter().GetResult();
             _application?.DisposeAsync().AsTask().GetAwaiter().GetResult();
         }
 

@@ -13,6 +13,7 @@ namespace Nancy
     public enum HttpStatusCode
     {
         OK = 200,
+        BadRequest = 400,
         NotFound = 404,
         ExpectationFailed = 417,
         InternalServerError = 500
@@ -115,7 +116,7 @@ namespace Nancy
 
     public class RequestExecutionException : Exception
     {
-        public RequestExecutionException(Exception innerException) : base("The request could not be executed.", innerException)
+        public RequestExecutionException(Exception innerException) : base(null, innerException)
         {
         }
     }
@@ -124,7 +125,10 @@ namespace Nancy
     {
         public TraceConfiguration(bool enabled, bool displayErrorTraces)
         {
+            DisplayErrorTraces = displayErrorTraces;
         }
+
+        public bool DisplayErrorTraces { get; }
     }
 }
 
@@ -133,11 +137,14 @@ namespace Nancy.Configuration
     public interface INancyEnvironment
     {
         void AddValue<T>(T value);
+        T GetValue<T>();
     }
 
     internal class NancyEnvironment : Dictionary<Type, object>, INancyEnvironment
     {
         public void AddValue<T>(T value) => this[typeof(T)] = value;
+
+        public T GetValue<T>() => (T)this[typeof(T)];
     }
 }
 
@@ -193,10 +200,6 @@ namespace Nancy.Responses
 namespace Nancy.ViewEngines
 {
     public interface IViewFactory
-    {
-    }
-
-    internal class DefaultViewFactory : IViewFactory
     {
     }
 

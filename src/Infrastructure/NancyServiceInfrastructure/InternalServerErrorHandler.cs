@@ -56,7 +56,7 @@ namespace Common.NancyServiceInfrastructure
                     Request = $"{context.Request.Method} {context.Request.Url}",
                     RequestParameterName = string.IsNullOrEmpty(requestBodyString) ? "No Content" : "Content",
                     RequestParameterValue = requestBodyString,
-                    Trace = exceptionFromNancy.StackTrace,
+                    Trace = context.Environment.GetValue<TraceConfiguration>().DisplayErrorTraces ? exceptionFromNancy.StackTrace : null,
                     MachineName = Environment.MachineName,
                     Timestamp = DateTime.Now,
                     Source = $"{_serviceRegistrationConfiguration?.ServiceName}, {_serviceRegistrationConfiguration?.ServiceVersion}"
@@ -64,7 +64,7 @@ namespace Common.NancyServiceInfrastructure
                 new DefaultJsonSerializer(context.Environment),
                 context.Environment)
             {
-                StatusCode = HttpStatusCode.InternalServerError
+                StatusCode = statusCode
             };
 
             using (response)
