@@ -77,10 +77,10 @@ namespace Common.NancyServiceInfrastructure
 
             if (context.Response.StatusCode != HttpStatusCode.OK)
             {
-                var message = JsonConvert.SerializeObject(
+                var parameters = JsonConvert.SerializeObject(
                     context.Parameters?.ToDictionary());
 
-                ErrorResponseLogEntry log = this.BuildLogResponseBasedOnExceptionType(context, parameters: message, ex: null);
+                ErrorResponseLogEntry log = this.BuildLogResponseBasedOnExceptionType(context, parameters: parameters, ex: null);
                 string indexName = $"error-{ServiceName}";
                 var client = new ElasticClient(new ConnectionSettings(ElasticSearchUri));
                 ExistsResponse indexExists = null;
@@ -156,10 +156,10 @@ namespace Common.NancyServiceInfrastructure
 
         private object OnError(NancyContext context, Exception ex)
         {
-            var message = JsonConvert.SerializeObject(
+            var parameters = JsonConvert.SerializeObject(
                 context.Parameters?.ToDictionary());
 
-            ErrorResponseLogEntry log = this.BuildLogResponseBasedOnExceptionType(context, ex, message);
+            ErrorResponseLogEntry log = this.BuildLogResponseBasedOnExceptionType(context, ex, parameters);
             string indexName = $"error-{ServiceName}";
             var client = new ElasticClient(new ConnectionSettings(ElasticSearchUri));
             ExistsResponse indexExists=null;
@@ -191,7 +191,7 @@ namespace Common.NancyServiceInfrastructure
             if (ex is GeneralServiceException)
             {
                 var serviceException = (GeneralServiceException)ex;
-                JObject parameterSadValue2 = new JObject(
+                JObject requestParameter = new JObject(
                     new JProperty(serviceException.ServiceErrorReponse.RequestParameterName,
                      serviceException.ServiceErrorReponse.RequestParameterValue));
 
@@ -199,7 +199,7 @@ namespace Common.NancyServiceInfrastructure
                 {
                     Path = context?.Request?.Path,
                     Method = context?.Request?.Method,
-                    Parameters = parameterSadValue2.ToString(),
+                    Parameters = requestParameter.ToString(),
                     UserHostAddress = context?.Request?.UserHostAddress,
                     Timestamp = System.DateTime.Now,
                     StackTrace = ex.StackTrace,

@@ -4,9 +4,9 @@ namespace Common.Support.ErrorHandling.Exceptions
 {
     public class GeneralServiceException : Exception
     {
-        public GeneralServiceException(ServiceErrorResponse serviceErrorReponse) : base(serviceErrorReponse.FriendlyMessage)
+        public GeneralServiceException(ServiceErrorResponse serviceErrorResponse) : base(serviceErrorResponse.FriendlyMessage)
         {
-            ServiceErrorReponse = serviceErrorReponse;
+            ServiceErrorReponse = serviceErrorResponse;
         }
 
         public ServiceErrorResponse ServiceErrorReponse { get; }
