@@ -96,7 +96,7 @@ namespace Common.NancyServiceInfrastructure
                     client.Indices.Create(indexName, (index) =>
                         index.Mappings(ms => ms.Map<ErrorResponseLogEntry>(x => x.AutoMap())));
                 }
-                var response = client.Index(log, idx =>
+                client.Index(log, idx =>
                        idx.Index(indexName));
             }
         }
@@ -117,7 +117,7 @@ namespace Common.NancyServiceInfrastructure
                         var value = JsonConvert.DeserializeObject<GeoLocation>(parameter.Value);
                         if (value.GetType() == typeof(GeoLocation) && value.Latitude != 0)
                         {
-                            geoLocation = value as GeoLocation;
+                            geoLocation = value;
                         }
                     }
                     catch { }
@@ -128,7 +128,7 @@ namespace Common.NancyServiceInfrastructure
             {
                 Path = context.Request.Path,
                 Method = context.Request.Method,
-                Parameters = (string)context?.Parameters?.ToString(),
+                Parameters = context?.Parameters?.ToString(),
                 UserHostAddress = context.Request.UserHostAddress,
                 Timestamp = System.DateTime.Now,
                 GeoLocation = geoLocation
@@ -148,7 +148,7 @@ namespace Common.NancyServiceInfrastructure
                 client.Indices.Create(indexName, (index) =>
                     index.Mappings(ms => ms.Map<ServiceRequestLogEntry>(x => x.AutoMap())));
             }
-            var response = client.Index(log, idx =>
+            client.Index(log, idx =>
                    idx.Index(indexName));
 
             return null;
@@ -210,7 +210,7 @@ namespace Common.NancyServiceInfrastructure
                 };
             }
 
-            ErrorResponseLogEntry log = new ErrorResponseLogEntry
+            return new ErrorResponseLogEntry
             {
                 Path = context?.Request?.Path,
                 Method = context?.Request?.Method,
@@ -220,7 +220,6 @@ namespace Common.NancyServiceInfrastructure
                 StackTrace = ex?.ToString(),
                 StatusCode = context?.Response != null ? (int)context.Response.StatusCode : 0
             };
-            return log;
         }
     }
 }

@@ -19,7 +19,7 @@ namespace Common.NancyServiceInfrastructure
 
         public bool HandlesStatusCode(HttpStatusCode statusCode, NancyContext context)
         {
-            return (int)statusCode == 500 || (int)statusCode == 400;
+            return statusCode == HttpStatusCode.InternalServerError || statusCode == HttpStatusCode.BadRequest;
         }
 
         public void Handle(HttpStatusCode statusCode, NancyContext context)
